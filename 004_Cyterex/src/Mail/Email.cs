@@ -237,12 +237,12 @@ namespace Cyterex.Mail
                 string response = ReceiveString(false);
                 if (!response.StartsWith("+OK"))
                 {
-                    lastError = "Error on connect message: " + response;
                     try
                     {
                         Disconnect();
                     }
                     catch { }
+                    lastError = "Error on connect message: " + response;
                     return false;
                 }
                 // The greeting is kept only for its APOP timestamp. A greeting without one
@@ -926,8 +926,8 @@ namespace Cyterex.Mail
                 // and Disconnected is the final state.
                 if (!response.StartsWith("220"))
                 {
-                    lastError = "SMTP/ESMTP Connection error: " + response;
                     Disconnect();
+                    lastError = "SMTP/ESMTP Connection error: " + response;
                     return false;
                 }
 
@@ -1015,7 +1015,7 @@ namespace Cyterex.Mail
 
             try
             {
-                SendData("MAIL FROM: " + message.Sender + ">");
+                SendData("MAIL FROM: <" + message.Sender.Trim('<', '>') + ">");
                 string response = ReadResponse();
                 // A refused MAIL FROM or RCPT TO leaves the state Connected, so another message or
                 // recipient can be tried.

@@ -72,7 +72,7 @@ namespace Cyterex.Validation
         {
             // There is exactly one '@'. The local part allows the listed symbols, and the domain
             // part uses the IsValidDomain set.
-            Regex rx = new Regex(@"^[A-Za-z0-9_\!\#\$\%\&\'\*\+\/\=\?\^\_\`\{\|\}\~\.\-]{1,}@[A-Za-z0-9_\.\-]{1,}$");
+            Regex rx = new Regex(@"^[A-Za-z0-9_\!\#\$\%\&\'\*\+\/\=\?\^\`\{\|\}\~\.\-]{1,}@[A-Za-z0-9_\.\-]{1,}$");
 
             bool returnVal = rx.IsMatch(email);
             return returnVal;
