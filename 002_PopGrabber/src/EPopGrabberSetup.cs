@@ -46,6 +46,11 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 	private Button btnOk;
 	private Button btnCancel;
 
+	// POPPort, SMTPPort and UseAPOP, which no control above fits
+	private NumericUpDown udPopPort;
+	private NumericUpDown udSmtpPort;
+	private CheckBox chkUseApop;
+
 	// Needed for the designer support
 	private System.ComponentModel.Container components;
 
@@ -68,7 +73,159 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 		base.Dispose(fDisposing);
 	}
 
+	private void InitializeComponent()
+	{
+		this.groupBox1 = new GroupBox();
+		this.lblName = new Label();
+		this.tbName = new TextBox();
+		this.udPopPort = new NumericUpDown();
+		this.lblUserName = new Label();
+		this.tbUserName = new TextBox();
+		this.lblPassword = new Label();
+		this.tbPassword = new TextBox();
+		this.chkUseApop = new CheckBox();
+		this.groupBox2 = new GroupBox();
+		this.lblLocalSMTP = new Label();
+		this.tbInbound = new TextBox();
+		this.udSmtpPort = new NumericUpDown();
+		this.lblStoreIn = new Label();
+		this.tbAddresses = new TextBox();
+		this.btnOk = new Button();
+		this.btnCancel = new Button();
+		((System.ComponentModel.ISupportInitialize)(this.udPopPort)).BeginInit();
+		((System.ComponentModel.ISupportInitialize)(this.udSmtpPort)).BeginInit();
+		this.SuspendLayout();
+
+		this.groupBox1.Controls.AddRange(new Control[] { this.lblName, this.tbName, this.udPopPort, this.lblUserName, this.tbUserName, this.lblPassword, this.tbPassword, this.chkUseApop });
+		this.groupBox1.Location = new System.Drawing.Point(8, 8);
+		this.groupBox1.Name = "groupBox1";
+		this.groupBox1.Size = new System.Drawing.Size(336, 112);
+		this.groupBox1.Text = "POP3";
+
+		this.lblName.Location = new System.Drawing.Point(8, 24);
+		this.lblName.Name = "lblName";
+		this.lblName.Size = new System.Drawing.Size(88, 20);
+		this.lblName.Text = "Server / port:";
+		this.tbName.Location = new System.Drawing.Point(100, 21);
+		this.tbName.Name = "tbName";
+		this.tbName.Size = new System.Drawing.Size(160, 20);
+		this.tbName.TabIndex = 0;
+		this.udPopPort.Location = new System.Drawing.Point(268, 21);
+		this.udPopPort.Name = "udPopPort";
+		this.udPopPort.Size = new System.Drawing.Size(60, 20);
+		this.udPopPort.TabIndex = 1;
+		this.udPopPort.Maximum = new decimal(65535);
+		this.udPopPort.Minimum = new decimal(1);
+		this.udPopPort.Value = new decimal(1);
+		this.lblUserName.Location = new System.Drawing.Point(8, 52);
+		this.lblUserName.Name = "lblUserName";
+		this.lblUserName.Size = new System.Drawing.Size(88, 20);
+		this.lblUserName.Text = "User name:";
+		this.tbUserName.Location = new System.Drawing.Point(100, 49);
+		this.tbUserName.Name = "tbUserName";
+		this.tbUserName.Size = new System.Drawing.Size(228, 20);
+		this.tbUserName.TabIndex = 2;
+		this.lblPassword.Location = new System.Drawing.Point(8, 80);
+		this.lblPassword.Name = "lblPassword";
+		this.lblPassword.Size = new System.Drawing.Size(88, 20);
+		this.lblPassword.Text = "Password:";
+		this.tbPassword.Location = new System.Drawing.Point(100, 77);
+		this.tbPassword.Name = "tbPassword";
+		this.tbPassword.Size = new System.Drawing.Size(120, 20);
+		this.tbPassword.TabIndex = 3;
+		this.tbPassword.PasswordChar = '*';
+		this.chkUseApop.Location = new System.Drawing.Point(228, 77);
+		this.chkUseApop.Name = "chkUseApop";
+		this.chkUseApop.Size = new System.Drawing.Size(100, 20);
+		this.chkUseApop.TabIndex = 4;
+		this.chkUseApop.Text = "APOP";
+
+		this.groupBox2.Controls.AddRange(new Control[] { this.lblLocalSMTP, this.tbInbound, this.udSmtpPort, this.lblStoreIn, this.tbAddresses });
+		this.groupBox2.Location = new System.Drawing.Point(8, 128);
+		this.groupBox2.Name = "groupBox2";
+		this.groupBox2.Size = new System.Drawing.Size(336, 84);
+		this.groupBox2.Text = "SMTP";
+
+		this.lblLocalSMTP.Location = new System.Drawing.Point(8, 24);
+		this.lblLocalSMTP.Name = "lblLocalSMTP";
+		this.lblLocalSMTP.Size = new System.Drawing.Size(88, 20);
+		this.lblLocalSMTP.Text = "Server / port:";
+		this.tbInbound.Location = new System.Drawing.Point(100, 21);
+		this.tbInbound.Name = "tbInbound";
+		this.tbInbound.Size = new System.Drawing.Size(160, 20);
+		this.tbInbound.TabIndex = 5;
+		this.udSmtpPort.Location = new System.Drawing.Point(268, 21);
+		this.udSmtpPort.Name = "udSmtpPort";
+		this.udSmtpPort.Size = new System.Drawing.Size(60, 20);
+		this.udSmtpPort.TabIndex = 6;
+		this.udSmtpPort.Maximum = new decimal(65535);
+		this.udSmtpPort.Minimum = new decimal(1);
+		this.udSmtpPort.Value = new decimal(1);
+		this.lblStoreIn.Location = new System.Drawing.Point(8, 52);
+		this.lblStoreIn.Name = "lblStoreIn";
+		this.lblStoreIn.Size = new System.Drawing.Size(88, 20);
+		this.lblStoreIn.Text = "Forward to:";
+		this.tbAddresses.Location = new System.Drawing.Point(100, 49);
+		this.tbAddresses.Name = "tbAddresses";
+		this.tbAddresses.Size = new System.Drawing.Size(228, 20);
+		this.tbAddresses.TabIndex = 7;
+
+		this.btnOk.Location = new System.Drawing.Point(188, 224);
+		this.btnOk.Name = "btnOk";
+		this.btnOk.TabIndex = 8;
+		this.btnOk.Text = "OK";
+		this.btnOk.Click += new EventHandler(this.btnOk_Click);
+
+		this.btnCancel.DialogResult = DialogResult.Cancel;
+		this.btnCancel.Location = new System.Drawing.Point(269, 224);
+		this.btnCancel.Name = "btnCancel";
+		this.btnCancel.TabIndex = 9;
+		this.btnCancel.Text = "Cancel";
+
+		this.AcceptButton = this.btnOk;
+		this.CancelButton = this.btnCancel;
+		this.ClientSize = new System.Drawing.Size(352, 256);
+		this.Controls.AddRange(new Control[] { this.groupBox1, this.groupBox2, this.btnOk, this.btnCancel });
+		this.FormBorderStyle = FormBorderStyle.FixedDialog;
+		this.MaximizeBox = false;
+		this.MinimizeBox = false;
+		this.Name = "AccountSettingsForm";
+		this.ShowInTaskbar = false;
+		this.StartPosition = FormStartPosition.CenterParent;
+		this.Text = "Account";
+		this.Load += new EventHandler(this.AccountSettingsForm_Load);
+		((System.ComponentModel.ISupportInitialize)(this.udPopPort)).EndInit();
+		((System.ComponentModel.ISupportInitialize)(this.udSmtpPort)).EndInit();
+		this.ResumeLayout(false);
+	}
+
 	#endregion Initialisation
+
+	// Shows the account's values when the form opens.
+	private void AccountSettingsForm_Load(object sender, EventArgs e)
+	{
+		tbName.Text = Account.POPServer;
+		udPopPort.Value = Account.POPPort;
+		tbUserName.Text = Account.POPUsername;
+		tbPassword.Text = Account.POPPassword;
+		chkUseApop.Checked = Account.UseAPOP;
+		tbInbound.Text = Account.SMTPServer;
+		udSmtpPort.Value = Account.SMTPPort;
+		tbAddresses.Text = Account.SMTPEmail;
+	}
+
+	private void btnOk_Click(object sender, EventArgs e)
+	{
+		Account.POPServer = tbName.Text;
+		Account.POPPort = (int)udPopPort.Value;
+		Account.POPUsername = tbUserName.Text;
+		Account.POPPassword = tbPassword.Text;
+		Account.UseAPOP = chkUseApop.Checked;
+		Account.SMTPServer = tbInbound.Text;
+		Account.SMTPPort = (int)udSmtpPort.Value;
+		Account.SMTPEmail = tbAddresses.Text;
+		DialogResult = DialogResult.OK;
+	}
 
 	#endregion UI Code
 }

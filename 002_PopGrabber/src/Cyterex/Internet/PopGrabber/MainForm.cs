@@ -308,7 +308,7 @@ namespace Cyterex.Internet.PopGrabber
 
 		private void startEPopGrabberService()
 		{
-			ServiceController localPopGrabberServiceController = new ServiceController("EPopGrabberService");
+			ServiceController localPopGrabberServiceController = new ServiceController("PopGrabber");
 
 			if (localPopGrabberServiceController.Status != ServiceControllerStatus.Running)
 			{
@@ -333,7 +333,7 @@ namespace Cyterex.Internet.PopGrabber
 
 		private void stopEPopGrabberService()
 		{
-			ServiceController localPopGrabberServiceController = new ServiceController("EPopGrabberService");
+			ServiceController localPopGrabberServiceController = new ServiceController("PopGrabber");
 
 			if (localPopGrabberServiceController.Status != ServiceControllerStatus.Stopped)
 			{
@@ -345,11 +345,11 @@ namespace Cyterex.Internet.PopGrabber
 
 				if (localPopGrabberServiceController.Status != ServiceControllerStatus.Stopped)
 				{
-					logTextBox.AppendText(("PopGrabber service start failed.\r\n"));
+					logTextBox.AppendText(("PopGrabber service stop failed.\r\n"));
 					return;
 				}
 
-				logTextBox.AppendText(("PopGrabber service start succeeded.\r\n"));
+				logTextBox.AppendText(("PopGrabber service stop succeeded.\r\n"));
 				return;
 			}
 
@@ -360,7 +360,7 @@ namespace Cyterex.Internet.PopGrabber
 		{
 			try
 			{
-				ServiceController localPopGrabberServiceController = new ServiceController("EPopGrabberService");
+				ServiceController localPopGrabberServiceController = new ServiceController("PopGrabber");
 
 				if (localPopGrabberServiceController.Status == ServiceControllerStatus.Running)
 				{
@@ -385,11 +385,11 @@ namespace Cyterex.Internet.PopGrabber
 		{
 			// The name starts with a separator. Combined with the extra separator added below, the
 			// full path contains a doubled backslash.
-			string localLogFileName = "\\";
+			string localLogFileName = "\\eg";
 
 			if (DateTime.Now.Month < 10)
 			{
-				localLogFileName += DateTime.Now.Year.ToString() + "-0" + DateTime.Now.Month.ToString();
+				localLogFileName += DateTime.Now.Year.ToString() + "0" + DateTime.Now.Month.ToString();
 			}
 
 			else
@@ -399,7 +399,7 @@ namespace Cyterex.Internet.PopGrabber
 
 			if (DateTime.Now.Day < 10)
 			{
-				localLogFileName += "-0" + DateTime.Now.Day.ToString() + ".log";
+				localLogFileName += "0" + DateTime.Now.Day.ToString() + ".log";
 			}
 			
 			else
@@ -414,7 +414,7 @@ namespace Cyterex.Internet.PopGrabber
 			    // CreateSubKey under LocalMachine can throw without write access to the key. In
 			    // that case the log folder falls back to the program's startup folder.
 			    RegistryKey localRegistryKey = Registry.LocalMachine.CreateSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName);
-			    localLogFilePath = localRegistryKey.GetValue("LogPath", Application.StartupPath).ToString();
+			    localLogFilePath = localRegistryKey.GetValue("ApplicationPath", Application.StartupPath).ToString();
 		    }
 
 		    catch

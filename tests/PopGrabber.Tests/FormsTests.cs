@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using System.Windows.Forms;
+using Cyterex.Internet.PopGrabber;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Cyterex.Tests
+{
+	public class FormsTests : IDisposable
+	{
+		private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+		public FormsTests()
+		{
+			Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Cyterex\PopGrabber", "ApplicationPath", folder);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
+		private static T Find<T>(Form form, string name) where T : Control
+		{
+			return (T)form.Controls.Find(name, true)[0];
+		}
+
+		private static void Pump(Func<bool> done)
+		{
+			for (int i = 0; i < 50 && !done(); i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(100);
+			}
+		}
+
+		[Fact]
+		public void MainFormShowsTheTailOfTodaysServiceLogAndFollowsIt()
+		{
+			LogReporter logger = new LogReporter(folder, 0, 3);
+			logger.ReportLog("first line", 0);
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				TextBox log = Find<TextBox>(form, "popLogTextBox");
+				Pump(() => log.Text.Contains("first line"));
+				Assert.Contains("first line", log.Text);
+
+				logger.ReportLog("later line", 0);
+				Pump(() => log.Text.Contains("later line"));
+				Assert.Contains("later line", log.Text);
+			}
+			logger.CloseLog();
+		}
+
+		[Fact]
+		public void AccountsFormListsTheAccountsFileAndOkWritesBackWhatTheServiceLoads()
+		{
+			GrabberAccounts accounts = new GrabberAccounts();
+			accounts.Add(new GrabberAccount { POPServer = "pop.one", POPUsername = "alice", SMTPEmail = "alice@local" });
+			accounts.Add(new GrabberAccount { POPServer = "pop.two", POPUsername = "bob", SMTPEmail = "bob@local" });
+			using (FileStream file = File.Create(Path.Combine(folder, "GrabberAccounts.bin")))
+				new BinaryFormatter().Serialize(file, accounts);
+
+			using (AccountsForm form = new AccountsForm())
+			{
+				form.Show();
+				ListView list = Find<ListView>(form, "accountsListView");
+				Assert.Equal(new[] { "pop.one alice alice@local", "pop.two bob bob@local" },
+					list.Items.Cast<ListViewItem>().Select(item => string.Join(" ", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text))));
+				list.Items[0].Checked = false;
+				Find<Button>(form, "okButton").PerformClick();
+				Assert.Equal(DialogResult.OK, form.DialogResult);
+			}
+
+			new PopGrabber();
+			PopGrabber.logger = new LogReporter(folder, 0, 3);
+			PopGrabberThread thread = new PopGrabberThread(folder, "postmaster@local");
+			PopGrabber.logger.CloseLog();
+			Assert.Equal(new[] { "alice False", "bob True" }, thread.accounts.Cast<GrabberAccount>().Select(a => a.POPUsername + " " + a.IsActive));
+		}
+
+		[Fact]
+		public void AccountSettingsFormShowsTheAccountAndOkCopiesItsFieldsBack()
+		{
+			GrabberAccount account = new GrabberAccount { POPServer = "pop.old", POPUsername = "alice" };
+			using (AccountSettingsForm form = new AccountSettingsForm())
+			{
+				form.Account = account;
+				form.Show();
+				Assert.Equal("pop.old", Find<TextBox>(form, "tbName").Text);
+
+				Find<TextBox>(form, "tbName").Text = "pop.new";
+				Find<NumericUpDown>(form, "udPopPort").Value = 995;
+				Find<TextBox>(form, "tbUserName").Text = "bob";
+				Find<TextBox>(form, "tbPassword").Text = "secret";
+				Find<CheckBox>(form, "chkUseApop").Checked = true;
+				Find<TextBox>(form, "tbInbound").Text = "smtp.new";
+				Find<NumericUpDown>(form, "udSmtpPort").Value = 2525;
+				Find<TextBox>(form, "tbAddresses").Text = "bob@local";
+				Find<Button>(form, "btnOk").PerformClick();
+				Assert.Equal(DialogResult.OK, form.DialogResult);
+			}
+
+			Assert.Equal(new object[] { "pop.new", 995, "bob", "secret", true, "smtp.new", 2525, "bob@local" },
+				new object[] { account.POPServer, account.POPPort, account.POPUsername, account.POPPassword, account.UseAPOP, account.SMTPServer, account.SMTPPort, account.SMTPEmail });
+		}
+	}
+}
