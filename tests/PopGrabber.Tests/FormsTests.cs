@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows.Forms;
@@ -16,7 +17,12 @@ namespace Cyterex.Tests
 
 		public FormsTests()
 		{
-			Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Cyterex\PopGrabber", "ApplicationPath", folder);
+			// Flushed, so that the service's own AppDomain reads it.
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Cyterex\PopGrabber"))
+			{
+				key.SetValue("ApplicationPath", folder);
+				key.Flush();
+			}
 		}
 
 		public void Dispose()
@@ -38,33 +44,56 @@ namespace Cyterex.Tests
 			}
 		}
 
+		private void WriteAccounts(params GrabberAccount[] accounts)
+		{
+			GrabberAccounts collection = new GrabberAccounts();
+			foreach (GrabberAccount account in accounts) collection.Add(account);
+			using (FileStream file = File.Create(Path.Combine(folder, "GrabberAccounts.bin")))
+				new BinaryFormatter().Serialize(file, collection);
+		}
+
+		private static void Click(PictureBox pictureBox)
+		{
+			typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pictureBox, new object[] { EventArgs.Empty });
+		}
+
 		[Fact]
-		public void MainFormShowsTheTailOfTodaysServiceLogAndFollowsIt()
+		public void MainFormStartsTheServiceFollowsItsLogAndDownloadsNow()
 		{
 			LogReporter logger = new LogReporter(folder, 0, 3);
-			logger.ReportLog("first line", 0);
-			using (MainForm form = new MainForm())
-			{
-				form.Show();
-				TextBox log = Find<TextBox>(form, "popLogTextBox");
-				Pump(() => log.Text.Contains("first line"));
-				Assert.Contains("first line", log.Text);
-
-				logger.ReportLog("later line", 0);
-				Pump(() => log.Text.Contains("later line"));
-				Assert.Contains("later line", log.Text);
-			}
+			logger.ReportLog("earlier line", 0);
 			logger.CloseLog();
+			using (FakePop3Server pop = new FakePop3Server())
+			using (FakeSmtpServer smtp = new FakeSmtpServer())
+			{
+				pop.AddMailbox("alice", "secret", "Subject: hello\r\n\r\nbody");
+				WriteAccounts(new GrabberAccount { POPServer = "127.0.0.1", POPPort = pop.Port, POPUsername = "alice", POPPassword = "secret",
+					SMTPServer = "127.0.0.1", SMTPPort = smtp.Port, SMTPEmail = "alice@local" });
+				using (MainForm form = new MainForm())
+				{
+					form.Show();
+					TextBox log = Find<TextBox>(form, "logTextBox"), popLog = Find<TextBox>(form, "popLogTextBox");
+					Assert.Contains("PopGrabber service start succeeded.", log.Text);
+					Pump(() => popLog.Text.Contains("PopGrabber Service started"));
+					Assert.Contains("earlier line", popLog.Text);
+
+					Click(Find<PictureBox>(form, "accountsPictureBox"));
+					Pump(() => popLog.Text.Contains("Finished Processing"));
+					Assert.Contains("1 messages forwarded to SMTP Server.", popLog.Text);
+					Assert.Equal(new[] { "Subject: hello\r\n\r\nbody" }, smtp.Messages.Select(m => m.TrimEnd()));
+
+					// startServicePictureBox's click stops the service.
+					Click(Find<PictureBox>(form, "startServicePictureBox"));
+					Assert.Contains("PopGrabber service stop succeeded.", log.Text);
+				}
+			}
 		}
 
 		[Fact]
 		public void AccountsFormListsTheAccountsFileAndOkWritesBackWhatTheServiceLoads()
 		{
-			GrabberAccounts accounts = new GrabberAccounts();
-			accounts.Add(new GrabberAccount { POPServer = "pop.one", POPUsername = "alice", SMTPEmail = "alice@local" });
-			accounts.Add(new GrabberAccount { POPServer = "pop.two", POPUsername = "bob", SMTPEmail = "bob@local" });
-			using (FileStream file = File.Create(Path.Combine(folder, "GrabberAccounts.bin")))
-				new BinaryFormatter().Serialize(file, accounts);
+			WriteAccounts(new GrabberAccount { POPServer = "pop.one", POPUsername = "alice", SMTPEmail = "alice@local" },
+				new GrabberAccount { POPServer = "pop.two", POPUsername = "bob", SMTPEmail = "bob@local" });
 
 			using (AccountsForm form = new AccountsForm())
 			{

@@ -251,7 +251,10 @@ namespace Cyterex.Internet.PopGrabber
 
 				try
 				{
-					logFile = new StreamWriter(servicepath + @"\" + logfilename, true, Encoding.Unicode);
+					// Shared for writing too: the control panel reads the log while the service runs, and under Mono
+					// (whose file sharing keeps the first opener's mode while any reader is open) a restarted service
+					// could not reopen it.
+					logFile = new StreamWriter(new FileStream(servicepath + @"\" + logfilename, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), Encoding.Unicode);
 				}
 				catch (Exception e)
 				{
