@@ -116,7 +116,6 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 		this.udPopPort.TabIndex = 1;
 		this.udPopPort.Maximum = new decimal(65535);
 		this.udPopPort.Minimum = new decimal(1);
-		this.udPopPort.Value = new decimal(1);
 		this.lblUserName.Location = new System.Drawing.Point(8, 52);
 		this.lblUserName.Name = "lblUserName";
 		this.lblUserName.Size = new System.Drawing.Size(88, 20);
@@ -160,7 +159,6 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 		this.udSmtpPort.TabIndex = 6;
 		this.udSmtpPort.Maximum = new decimal(65535);
 		this.udSmtpPort.Minimum = new decimal(1);
-		this.udSmtpPort.Value = new decimal(1);
 		this.lblStoreIn.Location = new System.Drawing.Point(8, 52);
 		this.lblStoreIn.Name = "lblStoreIn";
 		this.lblStoreIn.Size = new System.Drawing.Size(88, 20);

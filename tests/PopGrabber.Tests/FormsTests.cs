@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows.Forms;
 using Cyterex.Internet.PopGrabber;
@@ -44,14 +43,6 @@ namespace Cyterex.Tests
 			}
 		}
 
-		private void WriteAccounts(params GrabberAccount[] accounts)
-		{
-			GrabberAccounts collection = new GrabberAccounts();
-			foreach (GrabberAccount account in accounts) collection.Add(account);
-			using (FileStream file = File.Create(Path.Combine(folder, "GrabberAccounts.bin")))
-				new BinaryFormatter().Serialize(file, collection);
-		}
-
 		private static void Click(PictureBox pictureBox)
 		{
 			typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pictureBox, new object[] { EventArgs.Empty });
@@ -67,7 +58,7 @@ namespace Cyterex.Tests
 			using (FakeSmtpServer smtp = new FakeSmtpServer())
 			{
 				pop.AddMailbox("alice", "secret", "Subject: hello\r\n\r\nbody");
-				WriteAccounts(new GrabberAccount { POPServer = "127.0.0.1", POPPort = pop.Port, POPUsername = "alice", POPPassword = "secret",
+				ServiceTests.WriteAccounts(folder, new GrabberAccount { POPServer = "127.0.0.1", POPPort = pop.Port, POPUsername = "alice", POPPassword = "secret",
 					SMTPServer = "127.0.0.1", SMTPPort = smtp.Port, SMTPEmail = "alice@local" });
 				using (MainForm form = new MainForm())
 				{
@@ -92,7 +83,7 @@ namespace Cyterex.Tests
 		[Fact]
 		public void AccountsFormListsTheAccountsFileAndOkWritesBackWhatTheServiceLoads()
 		{
-			WriteAccounts(new GrabberAccount { POPServer = "pop.one", POPUsername = "alice", SMTPEmail = "alice@local" },
+			ServiceTests.WriteAccounts(folder, new GrabberAccount { POPServer = "pop.one", POPUsername = "alice", SMTPEmail = "alice@local" },
 				new GrabberAccount { POPServer = "pop.two", POPUsername = "bob", SMTPEmail = "bob@local" });
 
 			using (AccountsForm form = new AccountsForm())

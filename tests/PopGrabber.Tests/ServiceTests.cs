@@ -30,6 +30,14 @@ namespace Cyterex.Tests
 			typeof(PopGrabber).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { argument });
 		}
 
+		internal static void WriteAccounts(string folder, params GrabberAccount[] accounts)
+		{
+			GrabberAccounts collection = new GrabberAccounts();
+			foreach (GrabberAccount account in accounts) collection.Add(account);
+			using (FileStream file = File.Create(Path.Combine(folder, "GrabberAccounts.bin")))
+				new BinaryFormatter().Serialize(file, collection);
+		}
+
 		private string LogPath(DateTime day)
 		{
 			return Path.Combine(folder, "eg" + day.ToString("yyyyMMdd") + ".log");
@@ -61,14 +69,8 @@ namespace Cyterex.Tests
 				pop.AddMailbox("bob", "secret", "Subject: inactive\r\n\r\nkept");
 				pop.AddMailbox("carol", "secret");
 				pop.AddMailbox("dave", "secret", "Subject: fourth\r\n\r\nkept");
-				GrabberAccounts accounts = new GrabberAccounts();
-				foreach (string name in new[] { "alice", "bob", "carol", "dave" })
-				{
-					accounts.Add(new GrabberAccount { POPServer = "127.0.0.1", POPPort = pop.Port, POPUsername = name, POPPassword = "secret",
-						SMTPServer = "127.0.0.1", SMTPPort = smtp.Port, SMTPEmail = name + "@local", IsActive = name != "bob" });
-				}
-				using (FileStream file = File.Create(Path.Combine(folder, "GrabberAccounts.bin")))
-					new BinaryFormatter().Serialize(file, accounts);
+				WriteAccounts(folder, new[] { "alice", "bob", "carol", "dave" }.Select(name => new GrabberAccount { POPServer = "127.0.0.1", POPPort = pop.Port,
+					POPUsername = name, POPPassword = "secret", SMTPServer = "127.0.0.1", SMTPPort = smtp.Port, SMTPEmail = name + "@local", IsActive = name != "bob" }).ToArray());
 				Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Cyterex\PopGrabber", "ApplicationPath", folder);
 
 				Call("OnStart", new string[0]);
@@ -82,6 +84,31 @@ namespace Cyterex.Tests
 					smtp.Received.Where(line => line.StartsWith("MAIL") || line.StartsWith("RCPT")));
 				Assert.Equal(new[] { "USER alice", "DELE 1", "DELE 2", "USER carol" },
 					pop.Received.Where(line => line.StartsWith("USER") || line.StartsWith("DELE")));
+			}
+		}
+
+		[Fact]
+		public void TheTimerDownloadsEveryIntervalMinutesAndReloadsTheAccountsAfterCommand128()
+		{
+			using (FakePop3Server pop = new FakePop3Server())
+			{
+				pop.AddMailbox("alice", "secret");
+				pop.AddMailbox("bob", "secret");
+				GrabberAccount alice = new GrabberAccount { POPServer = "127.0.0.1", POPPort = pop.Port, POPUsername = "alice", POPPassword = "secret" };
+				WriteAccounts(folder, alice);
+				Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Cyterex\PopGrabber", "ApplicationPath", folder);
+				Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Cyterex\PopGrabber", "Interval", 2);
+				Call("OnStart", new string[0]);
+				WriteAccounts(folder, alice, new GrabberAccount { POPServer = "127.0.0.1", POPPort = pop.Port, POPUsername = "bob", POPPassword = "secret" });
+
+				Call("OnCustomCommand", 128);
+				PopGrabber.timer_Elapsed(null, null);
+				Assert.Equal(2, PopGrabber.popgrabberThread.accounts.Count);
+				Assert.Empty(pop.Received);
+
+				PopGrabber.timer_Elapsed(null, null);
+				WaitForLog("Finished Processing 2 accounts.");
+				Assert.Equal(new[] { "USER alice", "USER bob" }, pop.Received.Where(line => line.StartsWith("USER")));
 			}
 		}
 
