@@ -73,8 +73,7 @@ namespace Cyterex.Tests
 					Assert.Contains("1 messages forwarded to SMTP Server.", popLog.Text);
 					Assert.Equal(new[] { "Subject: hello\r\n\r\nbody" }, smtp.Messages.Select(m => m.TrimEnd()));
 
-					// startServicePictureBox's click stops the service.
-					Click(Find<PictureBox>(form, "startServicePictureBox"));
+					Click(Find<PictureBox>(form, "stopServicePictureBox"));
 					Assert.Contains("PopGrabber service stop succeeded.", log.Text);
 				}
 			}

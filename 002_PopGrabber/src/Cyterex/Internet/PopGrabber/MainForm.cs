@@ -148,7 +148,7 @@ namespace Cyterex.Internet.PopGrabber
 			this.stopServicePictureBox.Size = new System.Drawing.Size(48, 48);
 			this.stopServicePictureBox.TabIndex = 8;
 			this.stopServicePictureBox.TabStop = false;
-			this.stopServicePictureBox.Click += new System.EventHandler(this.startServicePictureBox_Click);
+			this.stopServicePictureBox.Click += new System.EventHandler(this.stopServicePictureBox_Click);
 			this.stopServicePictureBox.MouseEnter += new System.EventHandler(this.controlPictureBox_MouseEnter);
 			this.stopServicePictureBox.MouseLeave += new System.EventHandler(this.controlPictureBox_MouseLeave);
 
@@ -159,7 +159,7 @@ namespace Cyterex.Internet.PopGrabber
 			this.startServicePictureBox.Size = new System.Drawing.Size(48, 48);
 			this.startServicePictureBox.TabIndex = 9;
 			this.startServicePictureBox.TabStop = false;
-			this.startServicePictureBox.Click += new System.EventHandler(this.stopServicePictureBox_Click);
+			this.startServicePictureBox.Click += new System.EventHandler(this.startServicePictureBox_Click);
 			this.startServicePictureBox.MouseEnter += new System.EventHandler(this.controlPictureBox_MouseEnter);
 			this.startServicePictureBox.MouseLeave += new System.EventHandler(this.controlPictureBox_MouseLeave);
 
@@ -383,9 +383,7 @@ namespace Cyterex.Internet.PopGrabber
 
 		private void loadLogFile()
 		{
-			// The name starts with a separator. Combined with the extra separator added below, the
-			// full path contains a doubled backslash.
-			string localLogFileName = "\\eg";
+			string localLogFileName = "eg";
 
 			if (DateTime.Now.Month < 10)
 			{
@@ -415,6 +413,7 @@ namespace Cyterex.Internet.PopGrabber
 			    // that case the log folder falls back to the program's startup folder.
 			    RegistryKey localRegistryKey = Registry.LocalMachine.CreateSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName);
 			    localLogFilePath = localRegistryKey.GetValue("ApplicationPath", Application.StartupPath).ToString();
+			    localRegistryKey.Close();
 		    }
 
 		    catch
@@ -438,13 +437,15 @@ namespace Cyterex.Internet.PopGrabber
 
 			// Show only the last 4096 bytes of a large log. After the seek, ReadLine drops the
 			// partly cut first line. For example, a 10000-byte file starts reading at byte 5904
-			// and then skips to the next line break.
+			// and then skips to the next line break. The tail replaces what is shown, so a reload
+			// does not show the same lines twice.
 			if (popLogFile.BaseStream.Length > 4096)
 			{
 				popLogFile.BaseStream.Position = popLogFile.BaseStream.Length - 4096;
 				popLogFile.ReadLine();
 			}
 
+			popLogTextBox.Clear();
 			popLogTextBox.AppendText(popLogFile.ReadToEnd());
 
 			popLogFilesWatcher.Path = localLogFilePath;
