@@ -98,7 +98,7 @@ public sealed partial class CacheService : System.ServiceProcess.ServiceBase
     protected override void OnStop()
     {
         Log.WriteEntry(StringLookup.Get(-1240124670));
-        CurrentJournal.Close();
+        if (CurrentJournal != null) CurrentJournal.Close();
     }
 
     protected override void OnCustomCommand(int command)
@@ -109,7 +109,7 @@ public sealed partial class CacheService : System.ServiceProcess.ServiceBase
                 // Command 128 only sets the flag; the timer keeps running and the flag is read
                 // elsewhere.
                 StopRequested = true;
-                CurrentJournal.Write(StringLookup.Get(-1240124631), 3);
+                if (CurrentJournal != null) CurrentJournal.Write(StringLookup.Get(-1240124631), 3);
                 break;
 
             case 129:

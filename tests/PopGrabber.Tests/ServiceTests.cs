@@ -27,7 +27,7 @@ namespace Cyterex.Tests
 
 		private void Call(string method, object argument)
 		{
-			typeof(PopGrabber).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { argument });
+			typeof(PopGrabber).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, argument == null ? null : new object[] { argument });
 		}
 
 		internal static void WriteAccounts(string folder, params GrabberAccount[] accounts)
@@ -113,14 +113,17 @@ namespace Cyterex.Tests
 		}
 
 		[Fact]
-		public void OnStartWithoutApplicationPathDoesNotStartTheTimer()
+		public void OnStartWithoutApplicationPathDoesNotStartTheTimerAndTheServiceStillStops()
 		{
 			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Cyterex\PopGrabber"))
 				key.DeleteValue("ApplicationPath", false);
+			PopGrabber.logger = null; // as in a new service process
 
 			Call("OnStart", new string[0]);
 
 			Assert.False(PopGrabber.timer.Enabled);
+			Call("OnCustomCommand", 128);
+			Call("OnStop", null);
 		}
 
 		[Fact]

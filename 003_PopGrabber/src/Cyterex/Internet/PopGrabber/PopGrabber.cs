@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Timers;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ServiceProcess;
@@ -102,7 +103,7 @@ namespace Cyterex.Internet.PopGrabber
 		protected override void OnStop()
 		{
 			reporter.ReportInformation("PopGrabber Service is shutting down.");
-			logger.CloseLog();
+			if (logger != null) logger.CloseLog();
 		}
 
 		protected override void OnCustomCommand(int command)
@@ -111,7 +112,7 @@ namespace Cyterex.Internet.PopGrabber
 			{
 				case 128: //Reload command
 					reloadAccounts = true;
-					logger.ReportLog("PopGrabber accounts refresh command received", 3);
+					if (logger != null) logger.ReportLog("PopGrabber accounts refresh command received", 3);
 					break;
 				case 129: //Download command
 					if (timer.Enabled)
@@ -181,6 +182,8 @@ namespace Cyterex.Internet.PopGrabber
 			this.currentDay = 0;
 		}
 		
+		// The download thread and the service's commands log through the same writer.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void ReportLog(String text, int level)
 		{
 			//Check if enough detailed
@@ -278,6 +281,7 @@ namespace Cyterex.Internet.PopGrabber
 			}
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void CloseLog()
 		{
 			try
@@ -376,6 +380,7 @@ namespace Cyterex.Internet.PopGrabber
 				if (!pop3Mailer.Authenticate(account.POPUsername, account.POPPassword, account.UseAPOP))
 				{
 					PopGrabber.logger.ReportLog("Could not login to POP3 Server: " + pop3Mailer.LastError, 0);
+					pop3Mailer.Disconnect();
 					return;
 				}
 
@@ -446,6 +451,7 @@ namespace Cyterex.Internet.PopGrabber
 						{
 							PopGrabber.logger.ReportLog("Error forwarding message " + i.ToString() + " from " + message.Sender + 
 								" to " + account.POPUsername + ": " + smtpMailer.LastError, 0);
+							smtpMailer.Disconnect();
 							pop3Mailer.Disconnect();
 							return;
 						}
