@@ -131,12 +131,21 @@ namespace Cyterex.Tests
 	{
 		public readonly List<string> Messages = new List<string>();
 		public string RcptReply = "250 OK";
+		public string HeloReply = "250 OK";
 
 		public FakeSmtpServer() : base("220 fake SMTP ready") { }
 
 		protected override string Answer(string command, StreamReader reader, StreamWriter writer)
 		{
 			if (command.StartsWith("RCPT TO:")) return RcptReply;
+			if (command.StartsWith("HELO")) return HeloReply;
+			if (command.StartsWith("EHLO"))
+			{
+				// A multi-line reply, sent in two pieces.
+				writer.Write("250-fake SMTP\r\n");
+				Thread.Sleep(200);
+				return "250 HELP";
+			}
 			if (command == "QUIT") return "221 bye";
 			if (command != "DATA") return "250 OK";
 

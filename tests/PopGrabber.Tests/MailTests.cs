@@ -57,12 +57,17 @@ namespace Cyterex.Tests
 		}
 
 		[Fact]
-		public void SmtpServerRefusesWhenTheServerRefusesItsGreetingOrTheRecipient()
+		public void SmtpServerReadsAMultiLineEhloReplyAndRefusesWhenTheServerRefusesItsGreetingOrTheRecipient()
 		{
 			using (FakeSmtpServer smtp = new FakeSmtpServer())
 			{
-				smtp.RcptReply = "550 no such user";
+				smtp.HeloReply = "502 use EHLO";
 				SMTPServer server = new SMTPServer("127.0.0.1", smtp.Port, 10);
+				Assert.True(server.Connect());
+				Assert.True(server.SendMessage(new Email(Encoding.ASCII.GetBytes("Subject: x\r\n\r\ny")), "alice@local"), server.LastError);
+				server.Disconnect();
+
+				smtp.RcptReply = "550 no such user";
 				Assert.True(server.Connect());
 				Assert.False(server.SendMessage(new Email(Encoding.ASCII.GetBytes("Subject: x\r\n\r\ny")), "nobody@local"));
 				Assert.Contains("550 no such user", server.LastError);
@@ -71,7 +76,7 @@ namespace Cyterex.Tests
 				smtp.Greeting = "554 go away";
 				Assert.False(server.Connect());
 				Assert.Contains("554 go away", server.LastError);
-				Assert.Empty(smtp.Messages);
+				Assert.Single(smtp.Messages);
 			}
 		}
 
@@ -87,7 +92,8 @@ namespace Cyterex.Tests
 		public void WebValidatorAcceptsWellFormedValuesAndRefusesOthers()
 		{
 			Assert.True(WebValidator.IsValidHost("192.0.2.10") && WebValidator.IsValidHost("2001:db8::1"));
-			Assert.False(WebValidator.IsValidHost("192.0.2") || WebValidator.IsValidHost("2001:db8:::1"));
+			Assert.True(WebValidator.IsValidHost("mail.example.org") && WebValidator.IsValidHost("localhost"));
+			Assert.False(WebValidator.IsValidHost("192.0.2") || WebValidator.IsValidHost("2001:db8:::1") || WebValidator.IsValidHost("mail..example.org"));
 			Assert.True(WebValidator.IsValidUsername("john.doe_1-x"));
 			Assert.False(WebValidator.IsValidUsername("john doe") || WebValidator.IsValidUsername(""));
 			Assert.True(WebValidator.IsValidDomain("mail.example.org"));

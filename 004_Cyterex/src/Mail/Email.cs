@@ -217,10 +217,9 @@ namespace Cyterex.Mail
                 try
                 {
                     m_Connection = new TcpClient(m_Hostname, m_Port);
-                    // The socket timeouts are fixed at 60 seconds, whatever timeout was passed to
-                    // the constructor.
-                    m_Connection.ReceiveTimeout = 60000;
-                    m_Connection.SendTimeout = 60000;
+                    // The socket timeouts are the timeout passed to the constructor.
+                    m_Connection.ReceiveTimeout = m_timeout;
+                    m_Connection.SendTimeout = m_timeout;
                     m_ServerStream = m_Connection.GetStream();
                     m_Status = POP3State.Connected;
                 }
@@ -569,6 +568,11 @@ namespace Cyterex.Mail
             catch (Exception e)
             {
                 lastError = e.Message;
+                try
+                {
+                    m_ServerStream.Close();
+                }
+                catch { }
                 m_ServerStream = null;
                 m_Connection = null;
                 m_Status = POP3State.Error;
@@ -772,9 +776,9 @@ namespace Cyterex.Mail
                 {
                     // we waited for a chunk to return, but nothing...
                     Thread.Sleep(100);
-                    // 600 empty reads with 100 ms sleeps give roughly 60 seconds of silence before
+                    // Empty reads with 100 ms sleeps give roughly the timeout of silence before
                     // giving up with null.
-                    if (++timeout > 600)
+                    if (++timeout > m_timeout / 100)
                     {
                         return null;
                     }
@@ -907,9 +911,9 @@ namespace Cyterex.Mail
                 try
                 {
                     m_Connection = new TcpClient(m_Hostname, m_Port);
-                    // The timeouts are fixed at 60 seconds, independent of the constructor value.
-                    m_Connection.ReceiveTimeout = 60000;
-                    m_Connection.SendTimeout = 60000;
+                    // The timeouts are the constructor value.
+                    m_Connection.ReceiveTimeout = m_timeout;
+                    m_Connection.SendTimeout = m_timeout;
                     m_ServerStream = m_Connection.GetStream();
                     m_Status = SMTPStatus.Connected;
                 }
@@ -1088,8 +1092,8 @@ namespace Cyterex.Mail
 
             try
             {
-                // Only empty reads count down. 600 of them at 100 ms each is about 60 seconds.
-                int maxCounter = 600;   // wait 60 seconds for a response
+                // Only empty reads count down, at 100 ms each, for about the timeout.
+                int maxCounter = m_timeout / 100;   // wait for a response
                 bytesRead = m_ServerStream.Read(buffer, 0, 8192);
                 message.Append(Encoding.ASCII.GetString(buffer, 0, bytesRead));
                 while (!ReadComplete(message.ToString()) && maxCounter > 0)
@@ -1140,8 +1144,8 @@ namespace Cyterex.Mail
                     lines[cycle] = lines[cycle].TrimEnd('\r');
                 }
                 // The reply counts as incomplete while the last line is shorter than three
-                // characters. Multi-line replies use "250-" on their continuation lines.
-                if (lines[lines.GetUpperBound(0)].Length < 3 || (lines[lines.GetUpperBound(0)].Length != 3 && lines[lines.GetUpperBound(0)].Substring(4, 1) == " "))
+                // characters or is a continuation line: multi-line replies use "250-" on those.
+                if (lines[lines.GetUpperBound(0)].Length < 3 || (lines[lines.GetUpperBound(0)].Length != 3 && lines[lines.GetUpperBound(0)].Substring(3, 1) == "-"))
                 {
                     // we've got some more data coming, 250-mail.server.hostname.goes.here.com is just the opening line!
                     return false;
