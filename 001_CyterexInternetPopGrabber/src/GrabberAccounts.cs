@@ -181,7 +181,7 @@ namespace Cyterex.Internet.PopGrabber
 		/// <returns>string</returns>
 		public override string ToString()
 		{
-			return _popusername + ", POP Server " + POPServer + " on port ";
+			return _popusername + ", POP Server " + POPServer + " on port " + POPPort;
 		}
 	}
 
