@@ -68,7 +68,7 @@ namespace Cyterex.Tests
 					Pump(() => popLog.Text.Contains("PopGrabber Service started"));
 					Assert.Contains("earlier line", popLog.Text);
 
-					Click(Find<PictureBox>(form, "accountsPictureBox"));
+					Click(Find<PictureBox>(form, "downloadPictureBox"));
 					Pump(() => popLog.Text.Contains("Finished Processing"));
 					Assert.Contains("1 messages forwarded to SMTP Server.", popLog.Text);
 					Assert.Equal(new[] { "Subject: hello\r\n\r\nbody" }, smtp.Messages.Select(m => m.TrimEnd()));

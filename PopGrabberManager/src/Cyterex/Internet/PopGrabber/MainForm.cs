@@ -25,15 +25,15 @@ namespace Cyterex.Internet.PopGrabber
 
 		private System.Windows.Forms.ToolBarButton popLogTextBoxContextMenuSeparator;
 
-		private System.Windows.Forms.PictureBox powerPictureBox;
-
 		private System.Windows.Forms.PictureBox accountsPictureBox;
+
+		private System.Windows.Forms.PictureBox downloadPictureBox;
 
 		private System.Windows.Forms.PictureBox stopServicePictureBox;
 
 		private System.Windows.Forms.PictureBox startServicePictureBox;
 
-		private System.Windows.Forms.Timer pollErrorTimer;
+		private System.Windows.Forms.Timer pollLogTimer;
 
 		private System.IO.StreamReader popLogFile;
 
@@ -69,11 +69,11 @@ namespace Cyterex.Internet.PopGrabber
 			this.popLogFolderWatcher = new System.IO.FileSystemWatcher();
 			this.statusBarImages = new System.Windows.Forms.ImageList(this.components);
 			this.popLogTextBoxContextMenuSeparator = new System.Windows.Forms.ToolBarButton();
-			this.powerPictureBox = new System.Windows.Forms.PictureBox();
 			this.accountsPictureBox = new System.Windows.Forms.PictureBox();
+			this.downloadPictureBox = new System.Windows.Forms.PictureBox();
 			this.stopServicePictureBox = new System.Windows.Forms.PictureBox();
 			this.startServicePictureBox = new System.Windows.Forms.PictureBox();
-			this.pollErrorTimer = new System.Windows.Forms.Timer(this.components);
+			this.pollLogTimer = new System.Windows.Forms.Timer(this.components);
 			((System.ComponentModel.ISupportInitialize)(this.popLogFilesWatcher)).BeginInit();
 			((System.ComponentModel.ISupportInitialize)(this.popLogFolderWatcher)).BeginInit();
 			this.SuspendLayout();
@@ -119,27 +119,27 @@ namespace Cyterex.Internet.PopGrabber
 
 			this.popLogTextBoxContextMenuSeparator.ImageIndex = 0;
 
-			this.powerPictureBox.BackColor = System.Drawing.Color.Transparent;
-			this.powerPictureBox.Image = ((System.Drawing.Image)(resources.GetObject("powerPictureBox.Image")));
-			this.powerPictureBox.Location = new System.Drawing.Point(80, 8);
-			this.powerPictureBox.Name = "powerPictureBox";
-			this.powerPictureBox.Size = new System.Drawing.Size(48, 48);
-			this.powerPictureBox.TabIndex = 6;
-			this.powerPictureBox.TabStop = false;
-			this.powerPictureBox.Click += new System.EventHandler(this.configurePictureBox_Click);
-			this.powerPictureBox.MouseEnter += new System.EventHandler(this.controlPictureBox_MouseEnter);
-			this.powerPictureBox.MouseLeave += new System.EventHandler(this.controlPictureBox_MouseLeave);
-
 			this.accountsPictureBox.BackColor = System.Drawing.Color.Transparent;
 			this.accountsPictureBox.Image = ((System.Drawing.Image)(resources.GetObject("accountsPictureBox.Image")));
-			this.accountsPictureBox.Location = new System.Drawing.Point(16, 8);
+			this.accountsPictureBox.Location = new System.Drawing.Point(80, 8);
 			this.accountsPictureBox.Name = "accountsPictureBox";
 			this.accountsPictureBox.Size = new System.Drawing.Size(48, 48);
-			this.accountsPictureBox.TabIndex = 7;
+			this.accountsPictureBox.TabIndex = 6;
 			this.accountsPictureBox.TabStop = false;
 			this.accountsPictureBox.Click += new System.EventHandler(this.accountsPictureBox_Click);
 			this.accountsPictureBox.MouseEnter += new System.EventHandler(this.controlPictureBox_MouseEnter);
 			this.accountsPictureBox.MouseLeave += new System.EventHandler(this.controlPictureBox_MouseLeave);
+
+			this.downloadPictureBox.BackColor = System.Drawing.Color.Transparent;
+			this.downloadPictureBox.Image = ((System.Drawing.Image)(resources.GetObject("downloadPictureBox.Image")));
+			this.downloadPictureBox.Location = new System.Drawing.Point(16, 8);
+			this.downloadPictureBox.Name = "downloadPictureBox";
+			this.downloadPictureBox.Size = new System.Drawing.Size(48, 48);
+			this.downloadPictureBox.TabIndex = 7;
+			this.downloadPictureBox.TabStop = false;
+			this.downloadPictureBox.Click += new System.EventHandler(this.downloadPictureBox_Click);
+			this.downloadPictureBox.MouseEnter += new System.EventHandler(this.controlPictureBox_MouseEnter);
+			this.downloadPictureBox.MouseLeave += new System.EventHandler(this.controlPictureBox_MouseLeave);
 
 			this.stopServicePictureBox.BackColor = System.Drawing.Color.Transparent;
 			this.stopServicePictureBox.Image = ((System.Drawing.Image)(resources.GetObject("stopServicePictureBox.Image")));
@@ -163,16 +163,16 @@ namespace Cyterex.Internet.PopGrabber
 			this.startServicePictureBox.MouseEnter += new System.EventHandler(this.controlPictureBox_MouseEnter);
 			this.startServicePictureBox.MouseLeave += new System.EventHandler(this.controlPictureBox_MouseLeave);
 
-			this.pollErrorTimer.Enabled = true;
-			this.pollErrorTimer.Interval = 1000;
-			this.pollErrorTimer.Tick += new System.EventHandler(this.pollErrorTimer_Tick);
+			this.pollLogTimer.Enabled = true;
+			this.pollLogTimer.Interval = 1000;
+			this.pollLogTimer.Tick += new System.EventHandler(this.pollLogTimer_Tick);
 
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(540, 474);
 			this.Controls.Add(this.startServicePictureBox);
 			this.Controls.Add(this.stopServicePictureBox);
+			this.Controls.Add(this.downloadPictureBox);
 			this.Controls.Add(this.accountsPictureBox);
-			this.Controls.Add(this.powerPictureBox);
 			this.Controls.Add(this.popLogTextBox);
 			this.Controls.Add(this.logTextBox);
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
@@ -206,8 +206,8 @@ namespace Cyterex.Internet.PopGrabber
 
 			catch
 			{
-				logTextBox.AppendText(("Failed to establish to PopGrabber Service.\r\n"));
-				logTextBox.AppendText(("The PopGrabber service may not be installed on this machine.\r\n"));
+				logTextBox.AppendText("Failed to establish to PopGrabber Service.\r\n");
+				logTextBox.AppendText("The PopGrabber service may not be installed on this machine.\r\n");
 			}
 
 			loadLogFile();
@@ -245,7 +245,7 @@ namespace Cyterex.Internet.PopGrabber
 			((PictureBox)sender).BackColor = Color.Transparent;
 		}
 
-		private void accountsPictureBox_Click(object sender, System.EventArgs e)
+		private void downloadPictureBox_Click(object sender, System.EventArgs e)
 		{
 			try
 			{
@@ -257,7 +257,7 @@ namespace Cyterex.Internet.PopGrabber
 			}
 		}
 
-		private void configurePictureBox_Click(object sender, System.EventArgs e)
+		private void accountsPictureBox_Click(object sender, System.EventArgs e)
 		{
 			AccountsForm localAccountsForm = new AccountsForm();
 
@@ -283,7 +283,7 @@ namespace Cyterex.Internet.PopGrabber
 
 			catch
 			{
-			logTextBox.AppendText(("PopGrabber service start error.\r\n"));
+			logTextBox.AppendText("PopGrabber service start error.\r\n");
 			}
 		}
 
@@ -296,7 +296,7 @@ namespace Cyterex.Internet.PopGrabber
 
 			catch
 			{
-				logTextBox.AppendText(("PopGrabber service stop error.\r\n"));
+				logTextBox.AppendText("PopGrabber service stop error.\r\n");
 			}
 		}
 
@@ -312,7 +312,7 @@ namespace Cyterex.Internet.PopGrabber
 
 			if (localPopGrabberServiceController.Status != ServiceControllerStatus.Running)
 			{
-				logTextBox.AppendText(("PopGrabber service start...\r\n"));
+				logTextBox.AppendText("PopGrabber service start...\r\n");
 				localPopGrabberServiceController.Start();
 				// The wait can end after 15 seconds with the status unchanged. The status is read
 				// again below to report the result.
@@ -320,15 +320,15 @@ namespace Cyterex.Internet.PopGrabber
 
 				if (localPopGrabberServiceController.Status != ServiceControllerStatus.Running)
 				{
-					logTextBox.AppendText(("PopGrabber service start failed.\r\n"));
+					logTextBox.AppendText("PopGrabber service start failed.\r\n");
 					return;
 				}
 
-				logTextBox.AppendText(("PopGrabber service start succeeded.\r\n"));
+				logTextBox.AppendText("PopGrabber service start succeeded.\r\n");
 				return;
 			}
 
-			logTextBox.AppendText(("PopGrabber service is already running.\r\n"));
+			logTextBox.AppendText("PopGrabber service is already running.\r\n");
 		}
 
 		private void stopEPopGrabberService()
@@ -337,7 +337,7 @@ namespace Cyterex.Internet.PopGrabber
 
 			if (localPopGrabberServiceController.Status != ServiceControllerStatus.Stopped)
 			{
-				logTextBox.AppendText(("PopGrabber service stop...\r\n"));
+				logTextBox.AppendText("PopGrabber service stop...\r\n");
 				localPopGrabberServiceController.Stop();
 				// The wait is also limited to 15 seconds here. The status check below decides
 				// which message is shown.
@@ -345,15 +345,15 @@ namespace Cyterex.Internet.PopGrabber
 
 				if (localPopGrabberServiceController.Status != ServiceControllerStatus.Stopped)
 				{
-					logTextBox.AppendText(("PopGrabber service stop failed.\r\n"));
+					logTextBox.AppendText("PopGrabber service stop failed.\r\n");
 					return;
 				}
 
-				logTextBox.AppendText(("PopGrabber service stop succeeded.\r\n"));
+				logTextBox.AppendText("PopGrabber service stop succeeded.\r\n");
 				return;
 			}
 
-			logTextBox.AppendText(("PopGrabber service is already stopped.\r\n"));
+			logTextBox.AppendText("PopGrabber service is already stopped.\r\n");
 		}
 
 		private void executeEPopGrabberCommand(int popGrabberServiceCommand)
@@ -371,13 +371,13 @@ namespace Cyterex.Internet.PopGrabber
 				
 				else
 				{
-					logTextBox.AppendText(("PopGrabber service is stopped.\r\n"));
+					logTextBox.AppendText("PopGrabber service is stopped.\r\n");
 				}
 			}
 
 			catch (System.Exception re)
 			{
-				logTextBox.AppendText(("PopGrabber service is responding with following error:\r\n" + re.Message + "\r\n"));
+				logTextBox.AppendText("PopGrabber service is responding with following error:\r\n" + re.Message + "\r\n");
 			}
 		}
 
@@ -532,7 +532,7 @@ namespace Cyterex.Internet.PopGrabber
 			popLogTextBox.ScrollToCaret();
 		}
 
-		private void pollErrorTimer_Tick(object sender, System.EventArgs e)
+		private void pollLogTimer_Tick(object sender, System.EventArgs e)
 		{
 			// The timer reads the log every second. When the calendar day changes, it also moves
 			// to the new day's file, which covers a case where no creation event arrives.
