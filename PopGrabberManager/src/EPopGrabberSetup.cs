@@ -25,12 +25,12 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 	private CheckBox chkDeleteMail;
 
 	private Label lblBefore;
-	private TextBox tbInbound;
-	private Label lblStoreIn;
+	private TextBox tbSmtpServer;
+	private Label lblSmtpEmail;
 
-	private TextBox tbAddresses;
-	private TextBox tbName;
-	private Label lblName;
+	private TextBox tbSmtpEmail;
+	private TextBox tbPopServer;
+	private Label lblPopServer;
 
 	private Label lblHint;
 
@@ -41,7 +41,7 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 	private TextBox tbUserName;
 	private Label lblUserName;
 
-	private Label lblLocalSMTP;
+	private Label lblSmtpServer;
 	private NumericUpDown udAfter;
 	private Button btnOk;
 	private Button btnCancel;
@@ -76,8 +76,8 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 	private void InitializeComponent()
 	{
 		this.groupBox1 = new GroupBox();
-		this.lblName = new Label();
-		this.tbName = new TextBox();
+		this.lblPopServer = new Label();
+		this.tbPopServer = new TextBox();
 		this.udPopPort = new NumericUpDown();
 		this.lblUserName = new Label();
 		this.tbUserName = new TextBox();
@@ -85,31 +85,31 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 		this.tbPassword = new TextBox();
 		this.chkUseApop = new CheckBox();
 		this.groupBox2 = new GroupBox();
-		this.lblLocalSMTP = new Label();
-		this.tbInbound = new TextBox();
+		this.lblSmtpServer = new Label();
+		this.tbSmtpServer = new TextBox();
 		this.udSmtpPort = new NumericUpDown();
-		this.lblStoreIn = new Label();
-		this.tbAddresses = new TextBox();
+		this.lblSmtpEmail = new Label();
+		this.tbSmtpEmail = new TextBox();
 		this.btnOk = new Button();
 		this.btnCancel = new Button();
 		((System.ComponentModel.ISupportInitialize)(this.udPopPort)).BeginInit();
 		((System.ComponentModel.ISupportInitialize)(this.udSmtpPort)).BeginInit();
 		this.SuspendLayout();
 
-		this.groupBox1.Controls.AddRange(new Control[] { this.lblName, this.tbName, this.udPopPort, this.lblUserName, this.tbUserName, this.lblPassword, this.tbPassword, this.chkUseApop });
+		this.groupBox1.Controls.AddRange(new Control[] { this.lblPopServer, this.tbPopServer, this.udPopPort, this.lblUserName, this.tbUserName, this.lblPassword, this.tbPassword, this.chkUseApop });
 		this.groupBox1.Location = new System.Drawing.Point(8, 8);
 		this.groupBox1.Name = "groupBox1";
 		this.groupBox1.Size = new System.Drawing.Size(336, 112);
 		this.groupBox1.Text = "POP3";
 
-		this.lblName.Location = new System.Drawing.Point(8, 24);
-		this.lblName.Name = "lblName";
-		this.lblName.Size = new System.Drawing.Size(88, 20);
-		this.lblName.Text = "Server / port:";
-		this.tbName.Location = new System.Drawing.Point(100, 21);
-		this.tbName.Name = "tbName";
-		this.tbName.Size = new System.Drawing.Size(160, 20);
-		this.tbName.TabIndex = 0;
+		this.lblPopServer.Location = new System.Drawing.Point(8, 24);
+		this.lblPopServer.Name = "lblPopServer";
+		this.lblPopServer.Size = new System.Drawing.Size(88, 20);
+		this.lblPopServer.Text = "Server / port:";
+		this.tbPopServer.Location = new System.Drawing.Point(100, 21);
+		this.tbPopServer.Name = "tbPopServer";
+		this.tbPopServer.Size = new System.Drawing.Size(160, 20);
+		this.tbPopServer.TabIndex = 0;
 		this.udPopPort.Location = new System.Drawing.Point(268, 21);
 		this.udPopPort.Name = "udPopPort";
 		this.udPopPort.Size = new System.Drawing.Size(60, 20);
@@ -139,34 +139,34 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 		this.chkUseApop.TabIndex = 4;
 		this.chkUseApop.Text = "APOP";
 
-		this.groupBox2.Controls.AddRange(new Control[] { this.lblLocalSMTP, this.tbInbound, this.udSmtpPort, this.lblStoreIn, this.tbAddresses });
+		this.groupBox2.Controls.AddRange(new Control[] { this.lblSmtpServer, this.tbSmtpServer, this.udSmtpPort, this.lblSmtpEmail, this.tbSmtpEmail });
 		this.groupBox2.Location = new System.Drawing.Point(8, 128);
 		this.groupBox2.Name = "groupBox2";
 		this.groupBox2.Size = new System.Drawing.Size(336, 84);
 		this.groupBox2.Text = "SMTP";
 
-		this.lblLocalSMTP.Location = new System.Drawing.Point(8, 24);
-		this.lblLocalSMTP.Name = "lblLocalSMTP";
-		this.lblLocalSMTP.Size = new System.Drawing.Size(88, 20);
-		this.lblLocalSMTP.Text = "Server / port:";
-		this.tbInbound.Location = new System.Drawing.Point(100, 21);
-		this.tbInbound.Name = "tbInbound";
-		this.tbInbound.Size = new System.Drawing.Size(160, 20);
-		this.tbInbound.TabIndex = 5;
+		this.lblSmtpServer.Location = new System.Drawing.Point(8, 24);
+		this.lblSmtpServer.Name = "lblSmtpServer";
+		this.lblSmtpServer.Size = new System.Drawing.Size(88, 20);
+		this.lblSmtpServer.Text = "Server / port:";
+		this.tbSmtpServer.Location = new System.Drawing.Point(100, 21);
+		this.tbSmtpServer.Name = "tbSmtpServer";
+		this.tbSmtpServer.Size = new System.Drawing.Size(160, 20);
+		this.tbSmtpServer.TabIndex = 5;
 		this.udSmtpPort.Location = new System.Drawing.Point(268, 21);
 		this.udSmtpPort.Name = "udSmtpPort";
 		this.udSmtpPort.Size = new System.Drawing.Size(60, 20);
 		this.udSmtpPort.TabIndex = 6;
 		this.udSmtpPort.Maximum = new decimal(65535);
 		this.udSmtpPort.Minimum = new decimal(1);
-		this.lblStoreIn.Location = new System.Drawing.Point(8, 52);
-		this.lblStoreIn.Name = "lblStoreIn";
-		this.lblStoreIn.Size = new System.Drawing.Size(88, 20);
-		this.lblStoreIn.Text = "Forward to:";
-		this.tbAddresses.Location = new System.Drawing.Point(100, 49);
-		this.tbAddresses.Name = "tbAddresses";
-		this.tbAddresses.Size = new System.Drawing.Size(228, 20);
-		this.tbAddresses.TabIndex = 7;
+		this.lblSmtpEmail.Location = new System.Drawing.Point(8, 52);
+		this.lblSmtpEmail.Name = "lblSmtpEmail";
+		this.lblSmtpEmail.Size = new System.Drawing.Size(88, 20);
+		this.lblSmtpEmail.Text = "Forward to:";
+		this.tbSmtpEmail.Location = new System.Drawing.Point(100, 49);
+		this.tbSmtpEmail.Name = "tbSmtpEmail";
+		this.tbSmtpEmail.Size = new System.Drawing.Size(228, 20);
+		this.tbSmtpEmail.TabIndex = 7;
 
 		this.btnOk.Location = new System.Drawing.Point(188, 224);
 		this.btnOk.Name = "btnOk";
@@ -202,26 +202,26 @@ public sealed partial class AccountSettingsForm : System.Windows.Forms.Form
 	// Shows the account's values when the form opens.
 	private void AccountSettingsForm_Load(object sender, EventArgs e)
 	{
-		tbName.Text = Account.POPServer;
+		tbPopServer.Text = Account.POPServer;
 		udPopPort.Value = Account.POPPort;
 		tbUserName.Text = Account.POPUsername;
 		tbPassword.Text = Account.POPPassword;
 		chkUseApop.Checked = Account.UseAPOP;
-		tbInbound.Text = Account.SMTPServer;
+		tbSmtpServer.Text = Account.SMTPServer;
 		udSmtpPort.Value = Account.SMTPPort;
-		tbAddresses.Text = Account.SMTPEmail;
+		tbSmtpEmail.Text = Account.SMTPEmail;
 	}
 
 	private void btnOk_Click(object sender, EventArgs e)
 	{
-		Account.POPServer = tbName.Text;
+		Account.POPServer = tbPopServer.Text;
 		Account.POPPort = (int)udPopPort.Value;
 		Account.POPUsername = tbUserName.Text;
 		Account.POPPassword = tbPassword.Text;
 		Account.UseAPOP = chkUseApop.Checked;
-		Account.SMTPServer = tbInbound.Text;
+		Account.SMTPServer = tbSmtpServer.Text;
 		Account.SMTPPort = (int)udSmtpPort.Value;
-		Account.SMTPEmail = tbAddresses.Text;
+		Account.SMTPEmail = tbSmtpEmail.Text;
 		DialogResult = DialogResult.OK;
 	}
 

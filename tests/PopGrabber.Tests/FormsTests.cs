@@ -111,16 +111,16 @@ namespace Cyterex.Tests
 			{
 				form.Account = account;
 				form.Show();
-				Assert.Equal("pop.old", Find<TextBox>(form, "tbName").Text);
+				Assert.Equal("pop.old", Find<TextBox>(form, "tbPopServer").Text);
 
-				Find<TextBox>(form, "tbName").Text = "pop.new";
+				Find<TextBox>(form, "tbPopServer").Text = "pop.new";
 				Find<NumericUpDown>(form, "udPopPort").Value = 995;
 				Find<TextBox>(form, "tbUserName").Text = "bob";
 				Find<TextBox>(form, "tbPassword").Text = "secret";
 				Find<CheckBox>(form, "chkUseApop").Checked = true;
-				Find<TextBox>(form, "tbInbound").Text = "smtp.new";
+				Find<TextBox>(form, "tbSmtpServer").Text = "smtp.new";
 				Find<NumericUpDown>(form, "udSmtpPort").Value = 2525;
-				Find<TextBox>(form, "tbAddresses").Text = "bob@local";
+				Find<TextBox>(form, "tbSmtpEmail").Text = "bob@local";
 				Find<Button>(form, "btnOk").PerformClick();
 				Assert.Equal(DialogResult.OK, form.DialogResult);
 			}
