@@ -549,7 +549,7 @@ namespace Cyterex.Mail
                 {
                     SendString("QUIT");
                     // The reply is read to consume it, and its content is ignored.
-                    string response = ReceiveString(false); // we don't care if this fails, we're leaving anyway.  Besides, some servers toast the connection and say ERR
+                    ReceiveString(false); // we don't care if this fails, we're leaving anyway.  Besides, some servers toast the connection and say ERR
                 }
                 try
                 {
@@ -613,8 +613,7 @@ namespace Cyterex.Mail
                 byte[] rawMessage = ReadMessage();
                 if (rawMessage != null)
                 {
-                    Email actual = new Email(rawMessage);
-                    return actual;
+                    return new Email(rawMessage);
                 }
                 else
                 {
@@ -699,8 +698,7 @@ namespace Cyterex.Mail
             }
             else
             {
-                string temp = ReceiveLine();
-                returnVal = temp;
+                returnVal = ReceiveLine();
             }
             return returnVal;
         }
@@ -726,8 +724,7 @@ namespace Cyterex.Mail
             // sequences.
             byte[] cmd = Encoding.UTF8.GetBytes(command + "\r\n");
             m_ServerStream.Write(cmd, 0, cmd.Length);
-            bool returnVal = true;
-            return returnVal;
+            return true;
         }
 
 
@@ -982,7 +979,7 @@ namespace Cyterex.Mail
             try
             {
                 SendData("QUIT");
-                string response = ReadResponse(); // we don't care if this fails, we're leaving anyway.  Besides, some servers toast the connection and say ERR
+                ReadResponse(); // we don't care if this fails, we're leaving anyway.  Besides, some servers toast the connection and say ERR
             }
             catch (Exception e)
             {

@@ -32,8 +32,7 @@ namespace Cyterex.Validation
             Regex rxdns = new Regex(@"^([A-Za-z0-9]([A-Za-z0-9\-]*[A-Za-z0-9])?\.)*[A-Za-z]([A-Za-z0-9\-]*[A-Za-z0-9])?$");
 
             // A null hostname makes Regex.IsMatch throw ArgumentNullException.
-            bool returnVal = rxv4.IsMatch(hostname) || rxv6.IsMatch(hostname) || rxdns.IsMatch(hostname);
-            return returnVal;
+            return rxv4.IsMatch(hostname) || rxv6.IsMatch(hostname) || rxdns.IsMatch(hostname);
         }
 
         /// <summary>
@@ -47,8 +46,7 @@ namespace Cyterex.Validation
             // and '-'. An empty string fails.
             Regex rx = new Regex(@"^[A-Za-z0-9_\.\-]{1,}$");
 
-            bool returnVal = rx.IsMatch(username);
-            return returnVal;
+            return rx.IsMatch(username);
         }
 
         /// <summary>
@@ -62,8 +60,7 @@ namespace Cyterex.Validation
             // so "." or "a..b" passes.
             Regex rx = new Regex(@"^[A-Za-z0-9_\.\-]{1,}$");
 
-            bool returnVal = rx.IsMatch(domain);
-            return returnVal;
+            return rx.IsMatch(domain);
         }
 
 
@@ -78,8 +75,7 @@ namespace Cyterex.Validation
             // part uses the IsValidDomain set.
             Regex rx = new Regex(@"^[A-Za-z0-9_\!\#\$\%\&\'\*\+\/\=\?\^\`\{\|\}\~\.\-]{1,}@[A-Za-z0-9_\.\-]{1,}$");
 
-            bool returnVal = rx.IsMatch(email);
-            return returnVal;
+            return rx.IsMatch(email);
         }
 
 
@@ -94,8 +90,7 @@ namespace Cyterex.Validation
             // One leading zero is allowed: "01" passes, "001" fails. Signs, spaces and decimals
             // fail. Length is not bounded, so values past Int32 range still pass.
             Regex rx2 = new Regex(@"^(0){0,1}[1-9]{1,}[0-9]{0,}$");
-            bool returnVal = !rx1.IsMatch(number) && rx2.IsMatch(number);
-            return returnVal;
+            return !rx1.IsMatch(number) && rx2.IsMatch(number);
         }
 
 
@@ -107,8 +102,7 @@ namespace Cyterex.Validation
         public static bool IsValidPassword(string password)
         {
             // This always returns true, including for null and empty strings.
-            bool returnVal = true;
-            return returnVal;
+            return true;
         }
     }
 
