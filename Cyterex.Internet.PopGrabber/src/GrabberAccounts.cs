@@ -238,7 +238,7 @@ namespace Cyterex.Internet.PopGrabber
 				// No range check here: reading Current before the first MoveNext (index -1) or
 				// after it returned false makes the list indexer throw instead of returning a
 				// default.
-				return((GrabberAccount)(oColl.Item(nIndex)));
+				return(oColl.Item(nIndex));
 			}
 		}
 
